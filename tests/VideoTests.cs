@@ -49,7 +49,7 @@ namespace Pulse.Tests
                 reader => (reader.GetString(0), (byte[])reader[1]), ("$id", id)).ToArray();
         }
 
-        private static (object ThumbImageId, object Status) Video(Guid id)
+        private static (object ThumbImageId, object Status) VideoState(Guid id)
         {
             return Backend.Current.Query("SELECT ThumbImageId, Status FROM Videos WHERE Id = $id", reader => (reader[0], reader[1]), ("$id", id)).Single();
         }
@@ -80,7 +80,7 @@ namespace Pulse.Tests
             // Capped by the source's rate of about 50 kbit/s, far under Medium's 3000.
             Assert.InRange(medium.BitRate.Value, 1, 1000000);
 
-            var video = Video(id);
+            var video = VideoState(id);
             Assert.Equal("Active", video.Status);
             byte[] thumbnail = Backend.Current.Query("SELECT Data FROM Images WHERE Id = $id", reader => (byte[])reader[0], ("$id", video.ThumbImageId)).Single();
             Assert.Equal("\u0089PNG", Encoding.Latin1.GetString(thumbnail, 0, 4));
@@ -96,7 +96,7 @@ namespace Pulse.Tests
 
             new Video(id, activityId, UserId).EncodeVideo();
 
-            Assert.Equal("Scheduled", Video(id).Status);
+            Assert.Equal("Scheduled", VideoState(id).Status);
             var task = Assert.Single(Backend.Current.Scheduler.Tasks);
             Assert.Equal(("Upload Data to CDN", 13, activityId), (task.Name, task.Type, task.ExtensionIds["ActivityId"]));
         }
@@ -110,7 +110,7 @@ namespace Pulse.Tests
 
             Assert.Equal("File type isn't supported.", ex.Message);
             Assert.Empty(Versions(id));
-            Assert.Equal((DBNull.Value, DBNull.Value), Video(id));
+            Assert.Equal((DBNull.Value, DBNull.Value), VideoState(id));
         }
 
         [Fact]
