@@ -2,7 +2,7 @@
 // so plain SQL does it here), then one encode and a printout of what came back.
 using System;
 using System.IO;
-using Microsoft.Data.Sqlite;
+using System.Linq;
 using Pulse;
 
 class Program
@@ -23,40 +23,24 @@ class Program
         Guid videoId = Guid.NewGuid(), activityId = Guid.NewGuid(), userId = Guid.NewGuid();
         Backend backend = Backend.Current;
 
-        using (SqliteConnection connection = new SqliteConnection(PulseConfiguration.Current.ConnectionString))
+        backend.Execute("INSERT INTO Videos (Id, FileName, Data) VALUES ($id, $name, $data); UPDATE Settings SET EncodingOptions = $options",
+            ("$id", videoId), ("$name", Path.GetFileName(args[0])), ("$data", File.ReadAllBytes(args[0])), ("$options", args.Length > 1 ? args[1] : ""));
+        try
         {
-            connection.Open();
-            SqliteCommand command = connection.CreateCommand();
-            command.CommandText = "INSERT INTO Videos (Id, FileName, Data) VALUES ($id, $name, $data); UPDATE Settings SET EncodingOptions = $options";
-            command.Parameters.AddWithValue("$id", videoId);
-            command.Parameters.AddWithValue("$name", Path.GetFileName(args[0]));
-            command.Parameters.AddWithValue("$data", File.ReadAllBytes(args[0]));
-            command.Parameters.AddWithValue("$options", args.Length > 1 ? args[1] : "");
-            command.ExecuteNonQuery();
+            new Video(videoId, activityId, userId).EncodeVideo();
+        }
+        catch (Exception ex)
+        {
+            Console.WriteLine(ex.Message);
+            return 1;
+        }
 
-            try
-            {
-                new Video(videoId, activityId, userId).EncodeVideo();
-            }
-            catch (Exception ex)
-            {
-                Console.WriteLine(ex.Message);
-                return 1;
-            }
-
-            command.Parameters.Clear();
-            command.Parameters.AddWithValue("$id", videoId);
-            command.CommandText = "SELECT VideoType, FileName, length(Data) FROM VideoVersions WHERE VideoId = $id";
-            using (SqliteDataReader reader = command.ExecuteReader())
-            {
-                while (reader.Read()) { Console.WriteLine("version {0}: {1}, {2} bytes", reader[0], reader[1], reader[2]); }
-            }
-            command.CommandText = "SELECT ThumbImageId, Status FROM Videos WHERE Id = $id";
-            using (SqliteDataReader reader = command.ExecuteReader())
-            {
-                reader.Read();
-                Console.WriteLine("thumbnail image: {0}\nstatus: {1}", reader[0], reader[1]);
-            }
+        foreach (string line in backend.Query("SELECT VideoType, FileName, length(Data) FROM VideoVersions WHERE VideoId = $id",
+                     reader => string.Format("version {0}: {1}, {2} bytes", reader[0], reader[1], reader[2]), ("$id", videoId))
+                 .Concat(backend.Query("SELECT ThumbImageId, Status FROM Videos WHERE Id = $id",
+                     reader => string.Format("thumbnail image: {0}\nstatus: {1}", reader[0], reader[1]), ("$id", videoId))))
+        {
+            Console.WriteLine(line);
         }
         foreach (Nordetra.Scheduling.Data.Task task in backend.Scheduler.Tasks)
         {
