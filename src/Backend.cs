@@ -41,12 +41,12 @@ CREATE TABLE IF NOT EXISTS CdnConfigs (ForVideo INTEGER NOT NULL, Disabled INTEG
         public Settings Settings { get; private set; }
         public Scheduler Scheduler { get; private set; }
 
-        internal int Execute(string sql, params (string Name, object Value)[] parameters)
+        internal void Execute(string sql, params (string Name, object Value)[] parameters)
         {
             using (SqliteConnection connection = new SqliteConnection(_connectionString))
             using (SqliteCommand command = CreateCommand(connection, sql, parameters))
             {
-                return command.ExecuteNonQuery();
+                command.ExecuteNonQuery();
             }
         }
 
