@@ -70,9 +70,8 @@ namespace Pulse
             Guid newfileIdentifier = Guid.NewGuid();
             // Keeps the uploaded extension but swaps the base name for a new Guid. Two encodes of
             // the same upload then never overwrite each other's working copy. For "clip.mov" this
-            // gives "<guid>.mov". Replace swaps every match of the base name, not just the first.
-            FullInputFilePath = Path.Combine(_inputDirectory, FileName.Replace(Path.GetFileNameWithoutExtension(FileName),
-                    newfileIdentifier.ToString()));
+            // gives "<guid>.mov".
+            FullInputFilePath = Path.Combine(_inputDirectory, newfileIdentifier.ToString() + Path.GetExtension(FileName));
             using (FileStream stream = File.Open(FullInputFilePath, FileMode.Create))
             {
                 int count = srcVideo.Data.Length;

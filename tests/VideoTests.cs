@@ -104,13 +104,15 @@ namespace Pulse.Tests
         [Fact]
         public void RefusesAnUploadThatIsNotAVideo()
         {
-            Guid id = Upload(Encoding.UTF8.GetBytes("just some notes"), "notes.txt", "Mobile");
+            Guid id = Upload(Encoding.UTF8.GetBytes("just some notes"), "t.txt", "Mobile");
 
             Exception ex = Assert.Throws<Exception>(() => new Video(id, Guid.NewGuid(), UserId).EncodeVideo());
 
             Assert.Equal("File type isn't supported.", ex.Message);
             Assert.Empty(Versions(id));
             Assert.Equal((DBNull.Value, DBNull.Value), VideoState(id));
+            // The refused working copy stays, and keeps the uploaded extension even where the base name occurs in it.
+            Assert.Contains(Directory.GetFiles(Work), file => Path.GetExtension(file) == ".txt");
         }
 
         [Fact]
