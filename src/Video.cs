@@ -94,7 +94,7 @@ namespace Pulse
                 // Opens the file once just to probe whether the encoder can read it. An
                 // unsupported format fails here, before any job is built, and is rethrown with a
                 // readable message.
-                var MItem = new MediaItem(FullInputFilePath);
+                new MediaItem(FullInputFilePath);
             }
             catch (InvalidMediaFileException ex)
             {
