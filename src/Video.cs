@@ -59,12 +59,11 @@ namespace Pulse
             //II. Save the Temporary File
             #region Save the Temporary File onto the server to be processed
             int chunkSize = 5 * 1024 * 1024;
-            byte[] buffer = new byte[chunkSize];
             long longIndex = 0;
 
             // Reads the first chunk of up to 5 MB and tags it as the original type, so it also
             // carries the file name. Later reads pass a null type and rely on position alone.
-            VideoRow srcVideo = Backend.Current.Feeds.GetVideo(Id, longIndex, longIndex + buffer.Length, VideoType.Original.ToString());
+            VideoRow srcVideo = Backend.Current.Feeds.GetVideo(Id, longIndex, longIndex + chunkSize, VideoType.Original.ToString());
             FileName = srcVideo.FileName;
 
             Guid newfileIdentifier = Guid.NewGuid();
@@ -81,7 +80,7 @@ namespace Pulse
                 {
                     stream.Write(srcVideo.Data, 0, count);
                     longIndex += count;
-                    srcVideo = Backend.Current.Feeds.GetVideo(Id, longIndex, longIndex + buffer.Length, null);
+                    srcVideo = Backend.Current.Feeds.GetVideo(Id, longIndex, longIndex + chunkSize, null);
                     count = srcVideo.Data.Length;
                 }
             }
