@@ -148,8 +148,8 @@ namespace Pulse
 
             // Mobile and LogoHolder use the Baseline H.264 profile. All other types use Main.
             VideoProfile videoProfile = videoType.Equals(VideoType.Mobile) || videoType.Equals(VideoType.LogoHolder) ?
-                                          new BaselineH264VideoProfile() as VideoProfile :
-                                          new MainH264VideoProfile() as VideoProfile;
+                                          new BaselineH264VideoProfile() :
+                                          new MainH264VideoProfile();
 
             videoProfile.AutoFit = true;
             // GetVideoSize returns null for any type it does not list, and then .Value throws.
